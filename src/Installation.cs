@@ -17,15 +17,15 @@ namespace DesktopUpdates {
   public static string ValidateRoot(string path) {
    var full=Path.GetFullPath(path); var root=full.TrimEnd(Path.DirectorySeparatorChar);
    if(root.Length<12 || root.Length>140 || root.StartsWith(@"\\") || root.IndexOf('"')>=0) throw new IOException("Bitte einen kurzen lokalen Installationsordner wählen.");
-   foreach(var name in new[]{"OneDrive","OneDriveCommercial","OneDriveConsumer"}){ var value=Environment.GetEnvironmentVariable(name); if(!string.IsNullOrEmpty(value) && (root+@"\").StartsWith(Path.GetFullPath(value).TrimEnd('\\')+@"\",StringComparison.OrdinalIgnoreCase)) throw new IOException("Bitte ausserhalb von OneDrive installieren.");}
+   foreach(var name in new[]{"OneDrive","OneDriveCommercial","OneDriveConsumer"}){ var value=Environment.GetEnvironmentVariable(name); if(!string.IsNullOrEmpty(value) && (root+Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new IOException("Bitte ausserhalb von OneDrive installieren.");}
    var info=new DirectoryInfo(root); while(info!=null){if(info.Exists && (info.Attributes & FileAttributes.ReparsePoint)!=0) throw new IOException("Bitte einen Ordner ohne Verknüpfung oder Umleitung wählen."); info=info.Parent;}
    return root;
   }
   /// <summary>
-  /// Resolves a relative path under root and throws if the result leaves it; the added backslash
+  /// Resolves a relative path under root and throws if the result leaves it; the added separator
   /// stops "C:\App2" passing as a child of "C:\App".
   /// </summary>
-  public static string Child(string root,string relative){ var full=Path.GetFullPath(Path.Combine(root,relative)); if(!full.StartsWith(Path.GetFullPath(root).TrimEnd('\\')+@"\",StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Unzulässiger Paketpfad. [UPDATE-PATH]"); return full; }
+  public static string Child(string root,string relative){ var full=Path.GetFullPath(Path.Combine(root,relative)); if(!full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Unzulässiger Paketpfad. [UPDATE-PATH]"); return full; }
   /// <summary>
   /// Returns null when nothing is installed; otherwise the stored directory must begin with
   /// "versions/" and stay under root, and the version must parse or Version throws.
