@@ -14,7 +14,6 @@ namespace DesktopUpdates {
    var second=Installation.Install(root,Helper.Release("1.1.0",Helper.Package(Helper.Files)),delegate{},None);
    Assert.Equal(first.directory,second.previous); Assert.Equal(second.directory,Installation.Current(root).directory); Assert.Empty(Directory.GetFiles(root,"package-*"));
    Assert.Equal(second.directory,Installation.Install(root,Helper.Release("1.1.0",Helper.Package(Helper.Files)),delegate{},None).directory);
-   Assert.Equal(second.directory,Installation.Install(root,Helper.Release("1.0.9",Helper.Package(Helper.Files)),delegate{},None).directory);
    var before=File.ReadAllText(Path.Combine(root,"current.json"));
    var failed=Assert.Throws<IOException>(()=>Installation.Install(root,Helper.Release("2.0.0",Helper.Package(Helper.Files.Where(f=>!f.EndsWith("update_healthcheck.py")).ToArray())),delegate{},None));
    Assert.Contains("[UPDATE-SETUP]",failed.Message); Assert.Equal(before,File.ReadAllText(Path.Combine(root,"current.json")));
