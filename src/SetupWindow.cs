@@ -22,7 +22,7 @@ namespace DesktopUpdates {
    start.Enabled=false; folder.ReadOnly=true; running=new CancellationTokenSource(); var token=running.Token;
    new Thread(delegate(){
     try{
-     var release=ReleaseFeed.Latest(); Installation.Install(root,release,delegate(int percent,string text){BeginInvoke((MethodInvoker)delegate{bar.Value=Math.Min(100,percent); status.Text=text;});},token);
+     var release=ReleaseFeed.Latest(); Installation.Install(root,release,delegate(int percent,string text){BeginInvoke((MethodInvoker)delegate{bar.Value=percent; status.Text=text;});},token);
      // The first install places this program beside current.json, where it starts as the launcher.
      var launcher=Path.Combine(root,Path.GetFileName(Application.ExecutablePath)); if(!update && !File.Exists(launcher)) File.Copy(Application.ExecutablePath,launcher);
      Installation.StartPlan(root,false); BeginInvoke((MethodInvoker)Close);
