@@ -83,7 +83,7 @@ namespace DesktopUpdates {
   public static Installed Install(string root,Release release,Action<int,string> progress,CancellationToken cancel,Action<Release,string,Action<int,string>,CancellationToken> download=null,Action<string,string,string,int,CancellationToken> run=null){
    // The exclusive lock file keeps two installs on the same root from running at once; it is held
    // until the method returns.
-   root=ValidateRoot(root); Directory.CreateDirectory(root); using(var mutex=new FileStream(Path.Combine(root,"update.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
+   root=ValidateRoot(root); Directory.CreateDirectory(root); using(var lockFile=new FileStream(Path.Combine(root,"update.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)){
     // An equal or older release leaves the current installation untouched.
     var current=Current(root); if(current!=null && new Version(release.version)<=new Version(current.version)) return current;
     // A random suffix gives each attempt its own folder, so a failed run never mixes with an
