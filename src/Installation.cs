@@ -15,7 +15,7 @@ namespace DesktopUpdates {
   /// is a reparse point.
   /// </summary>
   public static string ValidateRoot(string path) {
-   var full=Path.GetFullPath(path); var root=full.TrimEnd(Path.DirectorySeparatorChar);
+   var root=Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
    if(root.Length<12 || root.Length>140 || root.StartsWith(@"\\") || root.IndexOf('"')>=0) throw new IOException("Bitte einen kurzen lokalen Installationsordner wählen.");
    foreach(var name in new[]{"OneDrive","OneDriveCommercial","OneDriveConsumer"}){ var value=Environment.GetEnvironmentVariable(name); if(!string.IsNullOrEmpty(value) && (root+Path.DirectorySeparatorChar).StartsWith(Path.GetFullPath(value).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase)) throw new IOException("Bitte ausserhalb von OneDrive installieren.");}
    var info=new DirectoryInfo(root); while(info!=null){if(info.Exists && (info.Attributes & FileAttributes.ReparsePoint)!=0) throw new IOException("Bitte einen Ordner ohne Verknüpfung oder Umleitung wählen."); info=info.Parent;}
@@ -48,7 +48,7 @@ namespace DesktopUpdates {
      foreach(var part in name.Split('/')) if(part=="."||part==".."||part.EndsWith(".")||part.EndsWith(" ")) throw new InvalidDataException("Ungültiger Paketpfad.");
      // The upper 16 bits of the external attributes carry the Unix mode; type 0xA000 marks a
      // symbolic link.
-     const int type=0xF000; if((entry.ExternalAttributes>>16 & type)==0xA000) throw new InvalidDataException("Verknüpfung im Paket.");
+     if((entry.ExternalAttributes>>16 & 0xF000)==0xA000) throw new InvalidDataException("Verknüpfung im Paket.");
      // Compares case-insensitively, as Windows paths do, so two entries differing only in case are
      // refused.
      var dest=Child(target,name); if(!seen.Add(dest)) throw new InvalidDataException("Doppelter Paketpfad.");
@@ -124,12 +124,12 @@ namespace DesktopUpdates {
      var current=Installation.Current(appDir); var updater=Path.Combine(Installation.Child(appDir,current.directory),"tools/DesktopUpdate.exe");
      if(!File.Exists(updater)) throw new IOException("Updateprogramm fehlt. Bitte Einrichtung erneut ausführen.");
      var forwarded="--managed-root "+Installation.Quote(appDir); foreach(var arg in args) forwarded+=" "+Installation.Quote(arg);
-     var si=new System.Diagnostics.ProcessStartInfo(updater,forwarded){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,RedirectStandardOutput=args.Length>0&&args[0]=="--check"};
+     var si=new ProcessStartInfo(updater,forwarded){UseShellExecute=false,CreateNoWindow=true,WindowStyle=ProcessWindowStyle.Hidden,RedirectStandardOutput=args.Length>0&&args[0]=="--check"};
      // Only --check waits for the child and returns its output and exit code.
      using(var process=Process.Start(si)) { if(args.Length>0&&args[0]=="--check"){Console.Write(process.StandardOutput.ReadToEnd());process.WaitForExit();return process.ExitCode;} return 0; }
     }
     if(args.Length>0&&args[0]=="--check"){ var release=ReleaseFeed.Latest(); Console.WriteLine(ReleaseFeed.Json.Serialize(release)); return 0; }
-    var root=fixedRoot??Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+    var root=fixedRoot??appDir;
     if(args.Length>=2 && (args[0]=="--update"||args[0]=="--launch")){
      root=Installation.ValidateRoot(args[1]);
      if(args[0]=="--launch"){ Installation.StartPlan(root, Array.IndexOf(args,"--show-login")>=0); return 0; }
