@@ -20,7 +20,7 @@ namespace DesktopUpdates {
   private const string PublicKey = "<RSAKeyValue><Modulus>vP+L4Mom2p6KAr9KdGZ//4SkfhHl0vRCnpz9Ox4oNlNujeDLpfqiVBYy5jCOwX08rzMEoyPd9iBUoymMerx7Q6iXr3xebZnLqB+LsAl3pWYjfFG6JAPK4i3SKTdFtlYYW2sje0e9qYHKXiwdBbGI4Fgs7zhCIiuq49wtpm1XbgeTOeg1+98WLzNAauVuI9lHtb70+LGYcsJ6or0rHcFy8UMV3VATnG5oRRzEkC+FMpHATQggZ1Rfbgx8bX1HMKkZHk3KNO2AsJYiV8zi0TP7HtIoQBRw8bA9b7p0hwT8D7EXLIhMKxyUiGN0g6E9MrCaO88wRNSrf4k+CvGL+ZovhAWdHxwyKhTKEsTGN5uVlScgweLA51Q7WyWq+gEP6hPALszSrFvsxtUqUAzpwfPk+b06Z97v4x3zKC2/dAGlRvBnDPYpklIIGSBq2tk0MGH8NCFT+McBnMVVeWlHRgb7x+Jkj6j/3+0HBBzlxBAzuUburcM9HWEeidbp2dzqHio9</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
   public static Release Verify(byte[] bytes, string publicKey, string feed) {
    // The whole notice is capped at 64 KiB before parsing, matching the serializer's MaxJsonLength.
-   if (bytes.Length > 65536) throw new InvalidDataException("Updateinformation ist zu gross.");
+   if (bytes.Length > Json.MaxJsonLength) throw new InvalidDataException("Updateinformation ist zu gross.");
    var envelope = Json.Deserialize<Envelope>(Encoding.UTF8.GetString(bytes));
    var payload = Convert.FromBase64String(envelope.payload); var signature = Convert.FromBase64String(envelope.signature);
    using(var rsa = new RSACryptoServiceProvider()) { rsa.PersistKeyInCsp = false; rsa.FromXmlString(publicKey);
@@ -46,7 +46,7 @@ namespace DesktopUpdates {
    // The feed is read in chunks and aborted as soon as it passes 64 KiB, so an oversized response
    // is never fully buffered.
    using(var response=Open("https://updates.example/desktop-updates/stable.json"))
-   using(var stream=response.GetResponseStream()){using(var ms=new MemoryStream()){var buffer=new byte[8192];int count;while((count=stream.Read(buffer,0,buffer.Length))>0){ms.Write(buffer,0,count); if(ms.Length>65536)throw new InvalidDataException("Updateinformation ist zu gross.");}
+   using(var stream=response.GetResponseStream()){using(var ms=new MemoryStream()){var buffer=new byte[8192];int count;while((count=stream.Read(buffer,0,buffer.Length))>0){ms.Write(buffer,0,count); if(ms.Length>Json.MaxJsonLength)throw new InvalidDataException("Updateinformation ist zu gross.");}
     return Verify(ms.ToArray(), PublicKey, "https://updates.example/desktop-updates/stable.json");}}
   }
   /// <summary>
