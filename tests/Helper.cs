@@ -11,7 +11,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization=true)]
 namespace DesktopUpdates {
- /// <summary>Shared by the tests: a fresh root, the test package, a loopback server for it, and the program as a process.</summary>
+ /// <summary>Shared by the tests: a fresh or installed root, the test package, a loopback server for it, and the program as a process.</summary>
  static class Helper {
   public static readonly string Bin=AppDomain.CurrentDomain.BaseDirectory;
   public static readonly string[] Files={"tools/uv.exe","tools/DesktopUpdate.exe","src/baustellenplan/update_healthcheck.py","src/baustellenplan/company_main.py","pyproject.toml","uv.lock","company-connection.json"};
@@ -28,6 +28,8 @@ namespace DesktopUpdates {
    return "http://127.0.0.1:"+port+"/desktop-updates/package.zip";
   }
   public static Release Release(string version,byte[] package){ using(var sha=SHA256.Create()) return new Release{schema=1,version=version,url=Serve(package),sha256=BitConverter.ToString(sha.ComputeHash(package)).Replace("-","").ToLowerInvariant(),size=package.Length}; }
+  // Installs 1.0.0 into root and places the launcher beside current.json.
+  public static Installed Installed(string root){ var current=Installation.Install(root,Release("1.0.0",Package(Files)),delegate{},CancellationToken.None); File.Copy(Path.Combine(Bin,"DesktopUpdate.exe"),Path.Combine(root,"DesktopUpdate.exe")); return current; }
   // Runs an exe with mono; returns its output and exit code.
   public static string[] Program(string exe,string arguments){
    using(var p=Process.Start(new ProcessStartInfo("mono",Installation.Quote(exe)+" "+arguments){UseShellExecute=false,RedirectStandardOutput=true})){ var output=p.StandardOutput.ReadToEnd(); p.WaitForExit(); return new[]{output,p.ExitCode.ToString()}; }

@@ -42,10 +42,9 @@ namespace DesktopUpdates {
    Assert.Throws<OperationCanceledException>(()=>Installation.Run("sleep","30",dir,10,new CancellationToken(true)));
   }
   [Fact] public void LaunchAndLauncherStartTheActiveVersion(){
-   var root=Helper.Root(); var current=Installation.Install(root,Helper.Release("1.0.0",Helper.Package(Helper.Files)),delegate{},None);
+   var root=Helper.Root(); var current=Helper.Installed(root);
    var line="baustellenplan.company_main --connection "+Path.Combine(root,current.directory,"company-connection.json")+" --wait-for-instance";
    Assert.Equal(new[]{line+" --show-login\n","0"},Helper.Program(Path.Combine(Helper.Bin,"DesktopUpdate.exe"),"--launch "+Installation.Quote(root)+" --show-login"));
-   File.Copy(Path.Combine(Helper.Bin,"DesktopUpdate.exe"),Path.Combine(root,"DesktopUpdate.exe"));
    Assert.Equal(new[]{line+"\n","0"},Helper.Program(Path.Combine(root,"DesktopUpdate.exe"),""));
   }
  }

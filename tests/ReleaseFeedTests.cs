@@ -33,7 +33,7 @@ namespace DesktopUpdates {
   }
   [Fact] public void CheckWithoutAValidFeedPrintsNothingAndExitsTwoAlsoThroughTheLauncher(){
    Assert.Equal(new[]{"","2"},Helper.Program(Path.Combine(Helper.Bin,"DesktopUpdate.exe"),"--check"));
-   var root=Helper.Root(); Installation.Install(root,Helper.Release("1.0.0",Helper.Package(Helper.Files)),delegate{},CancellationToken.None); File.Copy(Path.Combine(Helper.Bin,"DesktopUpdate.exe"),Path.Combine(root,"DesktopUpdate.exe"));
+   var root=Helper.Root(); Helper.Installed(root);
    Assert.Equal(new[]{"","2"},Helper.Program(Path.Combine(root,"DesktopUpdate.exe"),"--check"));
   }
  }

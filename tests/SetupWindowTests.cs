@@ -13,9 +13,9 @@ namespace DesktopUpdates {
    Application.Run(window); return seen;
   }
   [Fact] public void UpdateStartsByItselfAndKeepsTheInstalledVersionOnFailure(){
-   var root=Helper.Root(); var file=Path.Combine(root,"current.json"); File.WriteAllText(file,"{\"version\":\"1.0.0\",\"directory\":\"versions/1.0.0\",\"previous\":null}");
+   var root=Helper.Root(); var file=Path.Combine(root,"current.json"); var json="{\"version\":\"1.0.0\",\"directory\":\"versions/1.0.0\",\"previous\":null}"; File.WriteAllText(file,json);
    var seen=Show(new SetupWindow(root,true),delegate{});
-   Assert.Equal("True",seen[1]); Assert.NotEqual("",seen[0]); Assert.Equal("{\"version\":\"1.0.0\",\"directory\":\"versions/1.0.0\",\"previous\":null}",File.ReadAllText(file)); Assert.Single(Directory.GetFileSystemEntries(root));
+   Assert.Equal("True",seen[1]); Assert.NotEqual("",seen[0]); Assert.Equal(json,File.ReadAllText(file)); Assert.Single(Directory.GetFileSystemEntries(root));
   }
   [Fact] public void FirstInstallRefusesAFolderThatValidateRootRefuses(){
    var seen=Show(new SetupWindow(Helper.Root(),false),delegate(SetupWindow w){ w.Controls.OfType<TextBox>().Single().Text="/tmp/du"; w.Controls.OfType<Button>().First().PerformClick(); });
